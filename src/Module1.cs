@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
@@ -8,6 +10,37 @@ using NationalInstruments.CVI;
 
 internal partial class Module1
 {
+	internal static long appDomainHandle = 0L;
+
+	private static readonly Dictionary<long, object> handles = new Dictionary<long, object>();
+
+	private static long lastHandle = 0L;
+
+	internal static object HandleToObject(long handle)
+	{
+		lock (Module1.handles)
+		{
+			Module1.handles.TryGetValue(handle, out object result);
+			return result;
+		}
+	}
+
+	internal static long CDotNetTakeExternalObjectOwnershipInternal(Reflector reflector)
+	{
+		lock (Module1.handles)
+		{
+			Module1.handles[++Module1.lastHandle] = reflector;
+			return Module1.lastHandle;
+		}
+	}
+
+	internal static int CDotNetDiscardAssemblyHandleInternal(long handle)
+	{
+		lock (Module1.handles)
+		{
+			return Module1.handles.Remove(handle) ? 0 : -6577;
+		}
+	}
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* memset(void* _Dst, int _Val, ulong _Size);
 
@@ -42,6 +75,105 @@ internal partial class Module1
 	internal unsafe static int CDotNetGenerateCode(sbyte* asmName, sbyte* asmPath, sbyte* targetPath, int addToProject, sbyte** oldIdentifiers, sbyte** newIdentifiers, ulong numIdentifiers, sbyte*** referencedAssemblies, sbyte*** referencedModules, long* count, sbyte** generatorMessage, sbyte** errorMessage)
 	{
 		return Module1.CDotNetGenerateCode2(asmName, asmPath, targetPath, addToProject, oldIdentifiers, newIdentifiers, numIdentifiers, 0L, 0UL, referencedAssemblies, referencedModules, count, generatorMessage, errorMessage);
+	}
+
+	internal unsafe static int CDotNetGetIdentifiersForRedefinition2(sbyte* asmName, sbyte* asmPath, sbyte*** strings, long** numChildren, long* numStrings, long reserved)
+	{
+		if (strings == null || numChildren == null || numStrings == null)
+		{
+			return -6576;
+		}
+		*strings = null;
+		*numChildren = null;
+		*numStrings = 0L;
+		string[][] types = null;
+		int result = Reflector.CDotNetGetIdentifiers(new IntPtr((void*)asmName), new IntPtr((void*)asmPath), ref types);
+		if (result < 0)
+		{
+			return result;
+		}
+		string[] identifiers = types.SelectMany(type => type).ToArray();
+		try
+		{
+			*strings = Module1.MarshalStringArrayA(identifiers);
+			long* children = *numChildren = (long*)Module1.AllocateHandle((ulong)identifiers.Length * 8UL, true);
+			foreach (string[] type in types)
+			{
+				*children = type.Length - 1;
+				children += type.Length;
+			}
+			*numStrings = identifiers.Length;
+			return 0;
+		}
+		catch (Exception)
+		{
+			Module1.ReleaseHandleArray(strings, (ulong)identifiers.Length);
+			return -6595;
+		}
+	}
+
+	/// <summary>
+	/// addToProject is not acted on: there is no development environment to ask.
+	/// </summary>
+	internal unsafe static int CDotNetGenerateCode2(sbyte* asmName, sbyte* asmPath, sbyte* targetPath, int addToProject, sbyte** oldIdentifiers, sbyte** newIdentifiers, ulong numIdentifiers, long reserved, ulong reserved2, sbyte*** referencedAssemblies, sbyte*** referencedModules, long* count, sbyte** generatorMessage, sbyte** errorMessage)
+	{
+		if (referencedAssemblies == null || referencedModules == null || count == null)
+		{
+			return -6576;
+		}
+		*referencedAssemblies = null;
+		*referencedModules = null;
+		*count = 0L;
+		string[] oldNames = new string[numIdentifiers], newNames = new string[numIdentifiers], references = null, modules = null;
+		for (ulong i = 0UL; i < numIdentifiers; i++)
+		{
+			oldNames[i] = Module1.MarshalStringA(oldIdentifiers[i]);
+			newNames[i] = Module1.MarshalStringA(newIdentifiers[i]);
+		}
+		string message = null;
+		int result = Reflector.CDotNetGenerateCode(new IntPtr((void*)asmName), new IntPtr((void*)asmPath), Module1.MarshalStringA(targetPath), oldNames, newNames, ref references, ref modules, ref message);
+		try
+		{
+			if (result >= 0)
+			{
+				*referencedAssemblies = Module1.MarshalStringArrayA(references);
+				*referencedModules = Module1.MarshalStringArrayA(modules);
+				*count = references.Length;
+			}
+			if (generatorMessage != null)
+			{
+				*generatorMessage = result < 0 ? null : Module1.MarshalStringA(message);
+			}
+			if (errorMessage != null)
+			{
+				*errorMessage = result < 0 ? Module1.MarshalStringA(message) : null;
+			}
+			return result;
+		}
+		catch (Exception)
+		{
+			Module1.ReleaseHandleArray(referencedAssemblies, (ulong)references.Length);
+			Module1.ReleaseHandleArray(referencedModules, (ulong)references.Length);
+			return -6595;
+		}
+	}
+
+	internal unsafe static sbyte** MarshalStringArrayA(string[] strs)
+	{
+		sbyte** array = (sbyte**)Module1.AllocateHandle((ulong)strs.Length * 8UL, true);
+		try
+		{
+			for (int i = 0; i < strs.Length; i++)
+			{
+				array[i] = Module1.MarshalStringA(strs[i]);
+			}
+			return array;
+		}
+		catch (Exception)
+		{
+			Module1.ReleaseHandleArray(&array, (ulong)strs.Length);
+			throw;
+		}
 	}
 
 	internal unsafe static int CDotNetRegisterAssemblyPath(sbyte* name, sbyte* path)
@@ -607,4 +739,11 @@ internal partial class Module1
 			*(long*)ptr = 0L;
 		}
 	}
+}
+
+/// <summary>
+/// The native COM interface, passed by pointer.
+/// </summary>
+internal struct IUnknown
+{
 }
