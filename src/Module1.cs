@@ -41,6 +41,7 @@ internal partial class Module1
 			return Module1.handles.Remove(handle) ? 0 : -6577;
 		}
 	}
+
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* memset(void* _Dst, int _Val, ulong _Size);
 
@@ -95,7 +96,7 @@ internal partial class Module1
 		string[] identifiers = types.SelectMany(type => type).ToArray();
 		try
 		{
-			*strings = Module1.MarshalStringArrayA(identifiers);
+			Module1.MarshalStringArrayA(strings, identifiers);
 			long* children = *numChildren = (long*)Module1.AllocateHandle((ulong)identifiers.Length * 8UL, true);
 			foreach (string[] type in types)
 			{
@@ -136,8 +137,8 @@ internal partial class Module1
 		{
 			if (result >= 0)
 			{
-				*referencedAssemblies = Module1.MarshalStringArrayA(references);
-				*referencedModules = Module1.MarshalStringArrayA(modules);
+				Module1.MarshalStringArrayA(referencedAssemblies, references);
+				Module1.MarshalStringArrayA(referencedModules, modules);
 				*count = references.Length;
 			}
 			if (generatorMessage != null)
@@ -154,25 +155,21 @@ internal partial class Module1
 		{
 			Module1.ReleaseHandleArray(referencedAssemblies, (ulong)references.Length);
 			Module1.ReleaseHandleArray(referencedModules, (ulong)references.Length);
+			*count = 0L;
 			return -6595;
 		}
 	}
 
-	internal unsafe static sbyte** MarshalStringArrayA(string[] strs)
+	/// <summary>
+	/// Fills *cStrArrayPtr in place, so that ReleaseHandleArray frees what was allocated when a
+	/// string fails.
+	/// </summary>
+	internal unsafe static void MarshalStringArrayA(sbyte*** cStrArrayPtr, string[] strs)
 	{
-		sbyte** array = (sbyte**)Module1.AllocateHandle((ulong)strs.Length * 8UL, true);
-		try
+		*cStrArrayPtr = (sbyte**)Module1.AllocateHandle((ulong)strs.Length * 8UL, true);
+		for (int i = 0; i < strs.Length; i++)
 		{
-			for (int i = 0; i < strs.Length; i++)
-			{
-				array[i] = Module1.MarshalStringA(strs[i]);
-			}
-			return array;
-		}
-		catch (Exception)
-		{
-			Module1.ReleaseHandleArray(&array, (ulong)strs.Length);
-			throw;
+			(*cStrArrayPtr)[i] = Module1.MarshalStringA(strs[i]);
 		}
 	}
 

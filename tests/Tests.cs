@@ -257,13 +257,15 @@ public unsafe class Tests
 		long* children;
 		long count;
 		int at = 0;
-		sbyte* old = S("Sample_Add_2"), renamed = S("Sum"), message, error, path = S(Path.GetTempFileName());
+		sbyte** old = stackalloc sbyte*[] { S("Sample_Add_2"), S("Faulty") }, renamed = stackalloc sbyte*[] { S("Sum"), S("Broken") };
+		sbyte* message, error, path = S(Path.GetTempFileName());
 		Ok(CDotNetGetIdentifiersForRedefinition(S("Program.Tests"), null, &strings, &children, &count));
 		while (T(strings[at]) != "Sample") at++;
 		Assert.Equal((5L, "Sample_Create", "Sample_Add_2", "Sample_set_Name"), (children[at], T(strings[at + 1]), T(strings[at + 3]), T(strings[at + 5])));
-		Ok(CDotNetGenerateCode(S("Program.Tests"), null, path, 0, &old, &renamed, 1, &references, &modules, &count, &message, &error));
+		Ok(CDotNetGenerateCode(S("Program.Tests"), null, path, 0, old, renamed, 2, &references, &modules, &count, &message, &error));
 		string code = File.ReadAllText(T(path));
 		Assert.Contains("int Sum(CDotNetHandle _instance, int *_result, CDotNetHandle *_exception, int a, int b)\n{\n\tunsigned int _types[] = { 6, 6, 0 };\n\tvoid *_parameters[] = { &a, &b, 0 };\n\treturn CDotNetInvokeMember(Program_Tests_Assembly, \"Sample\", _instance, 0, \"Add\", 2,", code);
+		Assert.Contains("int Broken_ToString(", code);
 		Assert.DoesNotContain("Sample_Add_2", code);
 		Assert.Equal((1L, "System.c", true), (count, T(modules[0]), T(references[0]).StartsWith("System, ")));
 		Assert.Equal(-6579, CDotNetGenerateCode(S("No.Such.Assembly"), null, path, 0, null, null, 0, &references, &modules, &count, &message, &error));
