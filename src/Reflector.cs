@@ -201,7 +201,7 @@ namespace NationalInstruments.CVI
 			lock (keys) keys.Clear();
 		}
 
-		internal static int CDotNetRegisterAssemblyPath(IntPtr name, IntPtr path) => Run(() => { lock (paths) paths[Str(name)] = Str(path); });
+		internal static int CDotNetRegisterAssemblyPath(IntPtr name, IntPtr path) => Run(() => { lock (paths) paths[new AssemblyName(Str(name)).Name] = Str(path); });
 
 		internal static int CDotNetLoadAssembly(AppDomain domain, IntPtr name, IntPtr path, ref Reflector reflector)
 		{
