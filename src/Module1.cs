@@ -153,8 +153,8 @@ internal partial class Module1
 		}
 		catch (Exception)
 		{
-			Module1.ReleaseHandleArray(referencedAssemblies, (ulong)references.Length);
-			Module1.ReleaseHandleArray(referencedModules, (ulong)references.Length);
+			Module1.ReleaseHandleArray(referencedAssemblies, (ulong)(references?.Length ?? 0));
+			Module1.ReleaseHandleArray(referencedModules, (ulong)(references?.Length ?? 0));
 			*count = 0L;
 			return -6595;
 		}
