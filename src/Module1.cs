@@ -225,120 +225,120 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int CDotNetRegisterLicense(long assembly, sbyte* typeName, sbyte* licenseKey)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(assembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(assembly) as Reflector)) == null)
 		{
 			result = -6577;
 		}
 		else
 		{
-			result = reflector2.CDotNetRegisterLicense(new IntPtr((void*)typeName), new IntPtr((void*)licenseKey));
+			result = reflector.CDotNetRegisterLicense(new IntPtr((void*)typeName), new IntPtr((void*)licenseKey));
 		}
 		return result;
 	}
 
 	internal unsafe static int CDotNetCreateInstance(long assembly, sbyte* name, void* instance, ulong numParameters, uint* parameterTypes, void** parameters, void** exception)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(assembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(assembly) as Reflector)) == null)
 		{
 			result = -6577;
 		}
 		else
 		{
-			result = reflector2.CDotNetCreateInstance(new IntPtr((void*)name), new IntPtr(instance), numParameters, new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), new IntPtr((void*)exception));
+			result = reflector.CDotNetCreateInstance(new IntPtr((void*)name), new IntPtr(instance), numParameters, new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), new IntPtr((void*)exception));
 		}
 		return result;
 	}
 
 	internal unsafe static int CDotNetInvokeMember(long assembly, sbyte* typeName, void* instance, int invokeKind, sbyte* name, ulong numParameters, uint* parameterTypes, void** parameters, uint returnType, void* returnValue, void** exception)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(assembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(assembly) as Reflector)) == null)
 		{
 			result = -6595;
 		}
 		else
 		{
-			result = reflector2.CDotNetInvokeMember(new IntPtr((void*)typeName), new IntPtr(instance), invokeKind, new IntPtr((void*)name), numParameters, new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), returnType, new IntPtr(returnValue), new IntPtr((void*)exception));
+			result = reflector.CDotNetInvokeMember(new IntPtr((void*)typeName), new IntPtr(instance), invokeKind, new IntPtr((void*)name), numParameters, new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), returnType, new IntPtr(returnValue), new IntPtr((void*)exception));
 		}
 		return result;
 	}
 
 	internal unsafe static int CDotNetInvokeStaticMember(long assembly, sbyte* typeName, int invokeKind, sbyte* name, ulong numParameters, uint* parameterTypes, void** parameters, uint returnType, void* returnValue, void** exception)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(assembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(assembly) as Reflector)) == null)
 		{
 			result = -6595;
 		}
 		else
 		{
-			result = reflector2.CDotNetInvokeStaticMember(new IntPtr((void*)typeName), invokeKind, new IntPtr((void*)name), numParameters, new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), returnType, new IntPtr(returnValue), new IntPtr((void*)exception));
+			result = reflector.CDotNetInvokeStaticMember(new IntPtr((void*)typeName), invokeKind, new IntPtr((void*)name), numParameters, new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), returnType, new IntPtr(returnValue), new IntPtr((void*)exception));
 		}
 		return result;
 	}
 
 	internal unsafe static int CDotNetCreateGenericInstance(long assembly, sbyte* name, ulong numGenericTypes, sbyte** genericTypes, void* instance, ulong numParameters, sbyte** parameterTypeNames, uint* parameterTypes, void** parameters, void** exception)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(assembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(assembly) as Reflector)) == null)
 		{
 			result = -6577;
 		}
 		else
 		{
-			result = reflector2.CDotNetCreateGenericInstance(new IntPtr((void*)name), numGenericTypes, new IntPtr((void*)genericTypes), new IntPtr(instance), numParameters, new IntPtr((void*)parameterTypeNames), new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), new IntPtr((void*)exception));
+			result = reflector.CDotNetCreateGenericInstance(new IntPtr((void*)name), numGenericTypes, new IntPtr((void*)genericTypes), new IntPtr(instance), numParameters, new IntPtr((void*)parameterTypeNames), new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), new IntPtr((void*)exception));
 		}
 		return result;
 	}
 
 	internal unsafe static int CDotNetInvokeGenericMember(long assembly, sbyte* typeName, void* instance, int invokeKind, sbyte* name, ulong numMemberGenericTypes, sbyte** memberGenericTypes, ulong numParameters, sbyte** parameterTypeNames, uint* parameterTypes, void** parameters, uint* returnType, void* returnValue, void** exception)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(assembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(assembly) as Reflector)) == null)
 		{
 			result = -6595;
 		}
 		else
 		{
-			result = reflector2.CDotNetInvokeGenericMember(new IntPtr((void*)typeName), new IntPtr(instance), invokeKind, new IntPtr((void*)name), numMemberGenericTypes, new IntPtr((void*)memberGenericTypes), numParameters, new IntPtr((void*)parameterTypeNames), new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), new IntPtr((void*)returnType), new IntPtr(returnValue), new IntPtr((void*)exception));
+			result = reflector.CDotNetInvokeGenericMember(new IntPtr((void*)typeName), new IntPtr(instance), invokeKind, new IntPtr((void*)name), numMemberGenericTypes, new IntPtr((void*)memberGenericTypes), numParameters, new IntPtr((void*)parameterTypeNames), new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), new IntPtr((void*)returnType), new IntPtr(returnValue), new IntPtr((void*)exception));
 		}
 		return result;
 	}
 
 	internal unsafe static int CDotNetInvokeGenericStaticMember(long assembly, sbyte* typeName, ulong numGenericTypes, sbyte** genericTypes, int invokeKind, sbyte* name, ulong numMemberGenericTypes, sbyte** memberGenericTypes, ulong numParameters, sbyte** parameterTypeNames, uint* parameterTypes, void** parameters, uint* returnType, void* returnValue, void** exception)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(assembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(assembly) as Reflector)) == null)
 		{
 			result = -6595;
 		}
 		else
 		{
-			result = reflector2.CDotNetInvokeGenericStaticMember(new IntPtr((void*)typeName), numGenericTypes, new IntPtr((void*)genericTypes), invokeKind, new IntPtr((void*)name), numMemberGenericTypes, new IntPtr((void*)memberGenericTypes), numParameters, new IntPtr((void*)parameterTypeNames), new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), new IntPtr((void*)returnType), new IntPtr(returnValue), new IntPtr((void*)exception));
+			result = reflector.CDotNetInvokeGenericStaticMember(new IntPtr((void*)typeName), numGenericTypes, new IntPtr((void*)genericTypes), invokeKind, new IntPtr((void*)name), numMemberGenericTypes, new IntPtr((void*)memberGenericTypes), numParameters, new IntPtr((void*)parameterTypeNames), new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), new IntPtr((void*)returnType), new IntPtr(returnValue), new IntPtr((void*)exception));
 		}
 		return result;
 	}
 
 	internal unsafe static int CDotNetInvokeGenericInterfaceMember(long assembly, sbyte* typeName, ulong numGenericTypes, sbyte** genericTypes, void* instance, int invokeKind, sbyte* name, ulong numMemberGenericTypes, sbyte** memberGenericTypes, ulong numParameters, sbyte** parameterTypeNames, uint* parameterTypes, void** parameters, uint* returnType, void* returnValue, void** exception)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(assembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(assembly) as Reflector)) == null)
 		{
 			result = -6595;
 		}
 		else
 		{
-			result = reflector2.CDotNetInvokeGenericInterfaceMember(new IntPtr((void*)typeName), numGenericTypes, new IntPtr((void*)genericTypes), new IntPtr(instance), invokeKind, new IntPtr((void*)name), numMemberGenericTypes, new IntPtr((void*)memberGenericTypes), numParameters, new IntPtr((void*)parameterTypeNames), new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), new IntPtr((void*)returnType), new IntPtr(returnValue), new IntPtr((void*)exception));
+			result = reflector.CDotNetInvokeGenericInterfaceMember(new IntPtr((void*)typeName), numGenericTypes, new IntPtr((void*)genericTypes), new IntPtr(instance), invokeKind, new IntPtr((void*)name), numMemberGenericTypes, new IntPtr((void*)memberGenericTypes), numParameters, new IntPtr((void*)parameterTypeNames), new IntPtr((void*)parameterTypes), new IntPtr((void*)parameters), new IntPtr((void*)returnType), new IntPtr(returnValue), new IntPtr((void*)exception));
 		}
 		return result;
 	}
@@ -436,15 +436,15 @@ internal partial class Module1
 
 	internal unsafe static int CDotNetGetCOMObjectHandle(long comInteropAssembly, sbyte* typeName, IUnknown* interfacePtr, void* handle)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(comInteropAssembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(comInteropAssembly) as Reflector)) == null)
 		{
 			result = -6595;
 		}
 		else
 		{
-			result = reflector2.CDotNetGetCOMObjectHandle(new IntPtr((void*)typeName), new IntPtr((void*)interfacePtr), new IntPtr(handle));
+			result = reflector.CDotNetGetCOMObjectHandle(new IntPtr((void*)typeName), new IntPtr((void*)interfacePtr), new IntPtr(handle));
 		}
 		return result;
 	}
@@ -470,15 +470,15 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int CDotNetGetTypeFromName(long typeAssembly, sbyte* typeName, uint* typeId, void** type)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(typeAssembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(typeAssembly) as Reflector)) == null)
 		{
 			result = Reflector.CDotNetGetTypeFromName2(new IntPtr((void*)typeName), new IntPtr((void*)typeId), new IntPtr((void*)type));
 		}
 		else
 		{
-			result = reflector2.CDotNetGetTypeFromName(new IntPtr((void*)typeName), new IntPtr((void*)typeId), new IntPtr((void*)type));
+			result = reflector.CDotNetGetTypeFromName(new IntPtr((void*)typeName), new IntPtr((void*)typeId), new IntPtr((void*)type));
 		}
 		return result;
 	}
@@ -499,15 +499,15 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int CDotNetGetEnumTypeFromName(long typeAssembly, sbyte* typeName, uint* typeId)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(typeAssembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(typeAssembly) as Reflector)) == null)
 		{
 			result = Reflector.CDotNetGetEnumTypeFromName2(new IntPtr((void*)typeName), new IntPtr((void*)typeId));
 		}
 		else
 		{
-			result = reflector2.CDotNetGetEnumTypeFromName(new IntPtr((void*)typeName), new IntPtr((void*)typeId));
+			result = reflector.CDotNetGetEnumTypeFromName(new IntPtr((void*)typeName), new IntPtr((void*)typeId));
 		}
 		return result;
 	}
@@ -554,30 +554,30 @@ internal partial class Module1
 
 	internal unsafe static int CDotNetMakeQualifiedTypeName(long assembly, sbyte* typeName, sbyte* qualifier, sbyte** qualifiedTypeName)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(assembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(assembly) as Reflector)) == null)
 		{
 			result = -6577;
 		}
 		else
 		{
-			result = reflector2.CDotNetMakeQualifiedTypeName(new IntPtr((void*)typeName), new IntPtr((void*)qualifier), new IntPtr((void*)qualifiedTypeName));
+			result = reflector.CDotNetMakeQualifiedTypeName(new IntPtr((void*)typeName), new IntPtr((void*)qualifier), new IntPtr((void*)qualifiedTypeName));
 		}
 		return result;
 	}
 
 	internal unsafe static int CDotNetMakeClosedGenericTypeName(long assembly, sbyte* typeName, ulong numTypeArguments, sbyte** typeArguments, sbyte** closedTypeName)
 	{
-		Reflector reflector2;
+		Reflector reflector;
 		int result;
-		if ((reflector2 = (Module1.HandleToObject(assembly) as Reflector)) == null)
+		if ((reflector = (Module1.HandleToObject(assembly) as Reflector)) == null)
 		{
 			result = -6577;
 		}
 		else
 		{
-			result = reflector2.CDotNetMakeClosedGenericTypeName(new IntPtr((void*)typeName), numTypeArguments, new IntPtr((void*)typeArguments), new IntPtr((void*)closedTypeName));
+			result = reflector.CDotNetMakeClosedGenericTypeName(new IntPtr((void*)typeName), numTypeArguments, new IntPtr((void*)typeArguments), new IntPtr((void*)closedTypeName));
 		}
 		return result;
 	}
