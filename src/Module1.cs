@@ -205,7 +205,7 @@ internal partial class Module1
 			else
 			{
 				Reflector reflector = null;
-				int num = Reflector.CDotNetLoadAssembly(appDomain, new IntPtr((void*)name), new IntPtr(0L), ref reflector);
+				int num = Reflector.CDotNetLoadAssembly(appDomain, new IntPtr((void*)name), IntPtr.Zero, ref reflector);
 				// Ownership of the reflector passes to the handle table only on a non-negative
 				// status. A failure status is still returned even when a reflector was produced.
 				if (num >= 0 && reflector != null)
@@ -393,7 +393,7 @@ internal partial class Module1
 	internal unsafe static int CDotNetGetArrayLength(void* array, ulong dimension, long* length)
 	{
 		int result;
-		if (dimension > 2147483647UL)
+		if (dimension > int.MaxValue)
 		{
 			result = -6563;
 		}
@@ -647,7 +647,7 @@ internal partial class Module1
 		sbyte* result;
 		if (str == null)
 		{
-			result = (sbyte*)((UIntPtr)0);
+			result = null;
 		}
 		else
 		{
@@ -701,7 +701,7 @@ internal partial class Module1
 		void* result;
 		if (size <= 0UL)
 		{
-			result = (void*)((UIntPtr)0);
+			result = null;
 		}
 		else
 		{
