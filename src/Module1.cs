@@ -50,11 +50,11 @@ internal partial class Module1
 	/// called with throwException true, so a failure to create the reflector skips the unload
 	/// notification as well.
 	/// </summary>
-	internal unsafe static void UnloadAppDomain()
+	internal static void UnloadAppDomain()
 	{
 		try
 		{
-			Reflector reflector = Module1.GetReflector(true);
+			Module1.GetReflector(true);
 			Reflector.OnUnloadAppDomain();
 		}
 		catch (Exception)
@@ -619,7 +619,7 @@ internal partial class Module1
 	/// With throwException false, a failure to create the reflector gives null instead of an
 	/// exception. A zero appDomainHandle resolves to no AppDomain, which is passed on as null.
 	/// </summary>
-	internal unsafe static Reflector GetReflector([MarshalAs(UnmanagedType.U1)] bool throwException)
+	internal static Reflector GetReflector(bool throwException)
 	{
 		Reflector result;
 		try
@@ -696,7 +696,7 @@ internal partial class Module1
 	/// from the unmanaged global heap and must be freed with ReleaseHandle or FreeHGlobal. When
 	/// zeroOut is false the contents are left uninitialized.
 	/// </summary>
-	internal unsafe static void* AllocateHandle(ulong size, [MarshalAs(UnmanagedType.U1)] bool zeroOut)
+	internal unsafe static void* AllocateHandle(ulong size, bool zeroOut)
 	{
 		void* result;
 		if (size <= 0UL)
